@@ -6,8 +6,9 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-int port = new AdsServer(Path.Combine(AppContext.BaseDirectory, "www")).Start();
-Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+AdsServer server = new AdsServer(Path.Combine(AppContext.BaseDirectory, "www"));
+Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + server.Start());
+WWW.trustedRoot = server.authority;
 Application.persistentDataPath = args[0];
 AndroidJavaObject.installedPackages.AddRange(args.Skip(1));
 

@@ -38,7 +38,7 @@ public class CrossAdsManager:MonoBehaviour
 
     //---------------
 
-    private static string INFO_URL = "http://cross-ads.example/cross/data/10_GO.php";
+    private static string INFO_URL = "https://cross-ads.example/cross/data/10_GO.php";
     private static string HOME_URL = "https://play.google.com/store/apps/dev?id=DEVELOPER_ID";
     
     #region 싱글톤
@@ -263,6 +263,7 @@ public class CrossAdsManager:MonoBehaviour
 
         // 한번의 파싱, 맵만들기 
         ParseCrossAdsInfo(www.text);
+        www.Dispose();
     }
 
     public void RequestURLImage(string strImageLink, string strImageName)
@@ -295,6 +296,7 @@ public class CrossAdsManager:MonoBehaviour
             yield break;
         }
         SaveTextureToFile(www.texture, strImageName);
+        www.Dispose();
     }
 
     public void MakeCrossAdsDirctory()
@@ -395,6 +397,7 @@ public class CrossAdsManager:MonoBehaviour
 	    JSONObject jObjects = new JSONObject(strJSON, -2, false, false);
 	    if (jObjects == null)
 	        return;
+	    m_dicServerCrossAds.Clear();
 	    for (int i = 0; i < jObjects.list.Count; i++)
         {
             JSONObject jObject = jObjects.list[i];

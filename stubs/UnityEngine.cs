@@ -6,7 +6,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Net.Security;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -150,10 +152,21 @@ namespace UnityEngine
         }
     }
 
-    // A real HTTP GET; HttpClient honours the http_proxy setting.
+    // A real HTTP GET; HttpClient honours the http_proxy and https_proxy settings.
     public class WWW : IDisposable
     {
-        static readonly HttpClient client = new HttpClient();
+        // The device's trusted roots: the system's, and one that its owner installed.
+        public static X509Certificate2 trustedRoot;
+        static readonly HttpClient client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = Trusted });
+
+        static bool Trusted(HttpRequestMessage request, X509Certificate2 certificate, X509Chain chain, SslPolicyErrors errors)
+        {
+            if (errors != SslPolicyErrors.RemoteCertificateChainErrors || trustedRoot == null)
+                return errors == SslPolicyErrors.None;
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(trustedRoot);
+            return chain.Build(certificate);
+        }
         readonly Task<byte[]> download;
         string failure = string.Empty;
 

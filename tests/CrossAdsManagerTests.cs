@@ -15,8 +15,9 @@ public class CrossAdsManagerTests : IDisposable
     static CrossAdsManagerTests()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(listFile));
-        int port = new AdsServer(AppContext.BaseDirectory).Start();
-        Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+        AdsServer server = new AdsServer(AppContext.BaseDirectory);
+        Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + server.Start());
+        WWW.trustedRoot = server.authority;
     }
 
     readonly string cache;
@@ -42,7 +43,7 @@ public class CrossAdsManagerTests : IDisposable
 
     static string Ad(int ids, string kind, string img)
     {
-        return $$"""{"ids":{{ids}},"package":"com.test.p{{ids}}","links":"market:\/\/details?id=com.test.p{{ids}}","imgs":"http:\/\/cross-ads.example\/img\/{{img}}","deeplink":"","ad_order":1,"adkind":"{{kind}}","ad_id":{{ids}}}""";
+        return $$"""{"ids":{{ids}},"package":"com.test.p{{ids}}","links":"market:\/\/details?id=com.test.p{{ids}}","imgs":"https:\/\/cross-ads.example\/img\/{{img}}","deeplink":"","ad_order":1,"adkind":"{{kind}}","ad_id":{{ids}}}""";
     }
 
     static string List(params string[] ads)

@@ -1,10 +1,15 @@
 // Plain stand-in for the cross-ads server, which can't be had here: serves the files under a folder
-// on 127.0.0.1, to requests sent to it as an HTTP proxy (the file is found by the URL's path) and to
-// direct ones; 404 where there is no such file. Point http_proxy at it to reach the fixed INFO_URL.
+// on 127.0.0.1, to requests sent to it as an HTTP proxy (the file is found by the URL's path), over
+// HTTPS tunnels (CONNECT) with a certificate for the host from its own authority, and to direct ones;
+// 404 where there is no such file. Point https_proxy at it, and have the device trust its authority,
+// to reach the fixed INFO_URL.
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -12,11 +17,27 @@ public class AdsServer
 {
     readonly string root;
     readonly TcpListener listener;
+    readonly ECDsa authorityKey = ECDsa.Create();
+    public readonly X509Certificate2 authority;
 
     public AdsServer(string root, int port = 0)
     {
         this.root = root;
         listener = new TcpListener(IPAddress.Loopback, port);
+        CertificateRequest request = new CertificateRequest("CN=ads server stand-in", authorityKey, HashAlgorithmName.SHA256);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        authority = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+    }
+
+    X509Certificate2 Issue(string host)
+    {
+        ECDsa key = ECDsa.Create();
+        CertificateRequest request = new CertificateRequest("CN=" + host, key, HashAlgorithmName.SHA256);
+        SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName(host);
+        request.CertificateExtensions.Add(names.Build());
+        byte[] serial = Guid.NewGuid().ToByteArray();
+        return request.Create(authority, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddHours(1), serial).CopyWithPrivateKey(key);
     }
 
     // Starts serving and returns the port.
@@ -37,11 +58,24 @@ public class AdsServer
     void Answer(TcpClient client)
     {
         using (client)
-        using (NetworkStream stream = client.GetStream())
+        using (Stream network = client.GetStream())
         {
+            Stream stream = network;
             StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-            string target = reader.ReadLine().Split(' ')[1];
+            string[] line = reader.ReadLine().Split(' ');
+            string target = line[1];
             while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+            if (line[0] == "CONNECT")
+            {
+                string host = target.Split(':')[0];
+                network.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+                SslStream tunnel = new SslStream(network);
+                tunnel.AuthenticateAsServer(Issue(host));
+                stream = tunnel;
+                reader = new StreamReader(stream, Encoding.ASCII);
+                target = "https://" + host + reader.ReadLine().Split(' ')[1];
+                while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+            }
 
             string path = Uri.UnescapeDataString(new Uri(new Uri("http://127.0.0.1/"), target).AbsolutePath);
             string file = Path.Combine(root, path.TrimStart('/'));

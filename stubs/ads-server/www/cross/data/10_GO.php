@@ -1,3 +1,3 @@
-[{"ids":101,"package":"com.garnemex.ace_gg","links":"market:\/\/details?id=com.garnemex.ace_gg","imgs":"http:\/\/cross-ads.example\/img\/ic_ace.png","deeplink":"","ad_order":1,"adkind":"ic","ad_id":11},
-{"ids":102,"package":"com.garnemex.apx2048","links":"market:\/\/details?id=com.garnemex.apx2048","imgs":"http:\/\/cross-ads.example\/img\/ic_2048.png","deeplink":"","ad_order":2,"adkind":"ic","ad_id":12},
-{"ids":103,"package":"com.garnemex.strikers_gg","links":"market:\/\/details?id=com.garnemex.strikers_gg","imgs":"http:\/\/cross-ads.example\/img\/ba_strikers.png","deeplink":"","ad_order":1,"adkind":"ba","ad_id":13}]
+[{"ids":101,"package":"com.garnemex.ace_gg","links":"market:\/\/details?id=com.garnemex.ace_gg","imgs":"https:\/\/cross-ads.example\/img\/ic_ace.png","deeplink":"","ad_order":1,"adkind":"ic","ad_id":11},
+{"ids":102,"package":"com.garnemex.apx2048","links":"market:\/\/details?id=com.garnemex.apx2048","imgs":"https:\/\/cross-ads.example\/img\/ic_2048.png","deeplink":"","ad_order":2,"adkind":"ic","ad_id":12},
+{"ids":103,"package":"com.garnemex.strikers_gg","links":"market:\/\/details?id=com.garnemex.strikers_gg","imgs":"https:\/\/cross-ads.example\/img\/ba_strikers.png","deeplink":"","ad_order":1,"adkind":"ba","ad_id":13}]
