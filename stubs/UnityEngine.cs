@@ -167,6 +167,7 @@ namespace UnityEngine
             chain.ChainPolicy.CustomTrustStore.Add(trustedRoot);
             return chain.Build(certificate);
         }
+
         readonly Task<byte[]> download;
         string failure = string.Empty;
 

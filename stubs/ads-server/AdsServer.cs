@@ -17,14 +17,13 @@ public class AdsServer
 {
     readonly string root;
     readonly TcpListener listener;
-    readonly ECDsa authorityKey = ECDsa.Create();
     public readonly X509Certificate2 authority;
 
     public AdsServer(string root, int port = 0)
     {
         this.root = root;
         listener = new TcpListener(IPAddress.Loopback, port);
-        CertificateRequest request = new CertificateRequest("CN=ads server stand-in", authorityKey, HashAlgorithmName.SHA256);
+        CertificateRequest request = new CertificateRequest("CN=ads server stand-in", ECDsa.Create(), HashAlgorithmName.SHA256);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         authority = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
     }
@@ -61,10 +60,8 @@ public class AdsServer
         using (Stream network = client.GetStream())
         {
             Stream stream = network;
-            StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-            string[] line = reader.ReadLine().Split(' ');
+            string[] line = ReadRequest(stream);
             string target = line[1];
-            while (!string.IsNullOrEmpty(reader.ReadLine())) { }
             if (line[0] == "CONNECT")
             {
                 string host = target.Split(':')[0];
@@ -72,9 +69,7 @@ public class AdsServer
                 SslStream tunnel = new SslStream(network);
                 tunnel.AuthenticateAsServer(Issue(host));
                 stream = tunnel;
-                reader = new StreamReader(stream, Encoding.ASCII);
-                target = "https://" + host + reader.ReadLine().Split(' ')[1];
-                while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                target = "https://" + host + ReadRequest(stream)[1];
             }
 
             string path = Uri.UnescapeDataString(new Uri(new Uri("http://127.0.0.1/"), target).AbsolutePath);
@@ -88,5 +83,14 @@ public class AdsServer
             stream.Write(head, 0, head.Length);
             stream.Write(body, 0, body.Length);
         }
+    }
+
+    // The request line's words; the headers are read past.
+    static string[] ReadRequest(Stream stream)
+    {
+        StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+        string[] line = reader.ReadLine().Split(' ');
+        while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+        return line;
     }
 }
