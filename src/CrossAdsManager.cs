@@ -438,7 +438,7 @@ public class CrossAdsManager:MonoBehaviour
         {
             StringBuilder sbTemp = new StringBuilder("CrossAds/");
             sbTemp.Append(strImageName);
-            return (Sprite)Resources.Load<Sprite>(sbTemp.ToString());
+            return Resources.Load<Sprite>(sbTemp.ToString());
         }
     }
     
