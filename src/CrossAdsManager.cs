@@ -406,8 +406,8 @@ public class CrossAdsManager:MonoBehaviour
             cCrossAdsInfo.package = jObject["package"].str;
             cCrossAdsInfo.link = jObject["links"].str.Replace("\\/", "/");
             cCrossAdsInfo.imageLink = jObject["imgs"].str.Replace("\\/", "/");
-            string[] strIMage = cCrossAdsInfo.imageLink.Split('/');
-            cCrossAdsInfo.imageName = strIMage[strIMage.Length - 1];
+            string[] strImageLinkParts = cCrossAdsInfo.imageLink.Split('/');
+            cCrossAdsInfo.imageName = strImageLinkParts[strImageLinkParts.Length - 1];
             cCrossAdsInfo.deepLink = jObject["deeplink"].str.Replace("\\/", "/");
             cCrossAdsInfo.adOrder = jObject["ad_order"].n;
             cCrossAdsInfo.adkind = jObject["adkind"].str;
